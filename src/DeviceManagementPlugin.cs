@@ -47,6 +47,14 @@ namespace Grapecity.Enterprise.Server.Device{
 
         public void Configure(IApplicationBuilder app, IConfiguration configuration){
             var provider = app.ApplicationServices;
+            app.Use(async (context, next) =>{
+                if (context.Request.Path == "/deviceWs" && context.WebSockets.IsWebSocketRequest && !context.Request.Query.ContainsKey("id")){
+                    await Handle(context, await context.WebSockets.AcceptWebSocketAsync(), provider);
+                }
+                else{
+                    await next();
+                }
+            });
             app.UseEndpoints(endpoints =>{
                 endpoints.MapHub<WsEventHub>("/deviceWs");
             });
@@ -127,11 +135,11 @@ namespace Grapecity.Enterprise.Server.Device{
                     };
                     await webSocket.SendAsync(new ArraySegment<byte>(System.Text.Encoding.ASCII.GetBytes(System.Text.Json.JsonSerializer.Serialize(baseMsg))),
                     WebSocketMessageType.Text, true, CancellationToken.None);
+                    await webSocket.CloseAsync(result.CloseStatus ?? WebSocketCloseStatus.InternalServerError, result.CloseStatusDescription, CancellationToken.None);
                 }
                 catch{
                 }
 
-                await webSocket.CloseAsync(result.CloseStatus ?? WebSocketCloseStatus.InternalServerError, result.CloseStatusDescription, CancellationToken.None);
                 var devicePersistence = storageSession.Query<Device.entity.DeviceInfoStorage>().Where(device => device.Value.DeviceId.Equals(deviceInfo.DeviceId)).FirstOrDefault();
                 if (devicePersistence != null){
                     devicePersistence.Value.Status = DeviceStatus.disconnect;
