@@ -75,6 +75,10 @@ namespace Grapecity.Enterprise.Server.Device{
             try{
                 result = await webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
                 while (result.CloseStatus == null){
+                    for (var count = result.Count; !result.EndOfMessage; count += result.Count){
+                        Array.Resize(ref buffer, buffer.Length + 1024 * 4);
+                        result = await webSocket.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), CancellationToken.None);
+                    }
                     var recvStr = Encoding.UTF8.GetString(buffer.Where(item => (item != default(byte))).ToArray());
                     dynamic json = Newtonsoft.Json.Linq.JObject.Parse(recvStr);
                     switch ((string)json.Type){

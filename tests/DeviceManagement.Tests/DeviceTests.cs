@@ -31,10 +31,11 @@ namespace Grapecity.Enterprise.Server.Device.Tests{
         [Fact]
         public async Task DeviceRegistersChoosesDashboardAndCloses(){
             var socket = await Connect();
+            var thumbnail = new string('t', 9000);
             await Send(socket, Register("tv-1", "Hall"));
             await WaitFor(() => Records("tv-1").Any(record => record.Status == DeviceStatus.connect && record.Name == "Hall"));
-            await Send(socket, "{\"Type\":\"chooseDbd\",\"DashboardId\":\"d1\",\"DashboardName\":\"Sales\",\"DashboardParams\":\"p=1\",\"DashboardThumbnail\":\"t.png\"}");
-            await WaitFor(() => Records("tv-1").Any(record => record.DashboardId == "d1" && record.DashboardName == "Sales" && record.DashboardParams == "p=1" && record.DashboardThumbnail == "t.png"));
+            await Send(socket, "{\"Type\":\"chooseDbd\",\"DashboardId\":\"d1\",\"DashboardName\":\"Sales\",\"DashboardParams\":\"p=1\",\"DashboardThumbnail\":\"" + thumbnail + "\"}");
+            await WaitFor(() => Records("tv-1").Any(record => record.DashboardId == "d1" && record.DashboardName == "Sales" && record.DashboardParams == "p=1" && record.DashboardThumbnail == thumbnail));
             Assert.Equal("Sales", Map()["tv-1"].DashboardName);
             await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
             Assert.Equal("{\"Type\":\"resetConnect\"}", await Receive(socket));
