@@ -145,14 +145,14 @@ namespace Grapecity.Enterprise.Server.Device{
                 }
 
                 var devicePersistence = storageSession.Query<Device.entity.DeviceInfoStorage>().Where(device => device.Value.DeviceId.Equals(deviceInfo.DeviceId)).FirstOrDefault();
-                if (devicePersistence != null){
+                if (devicePersistence != null && (!deviceMap.TryGetValue(deviceInfo.DeviceId, out var liveDevice) || liveDevice == deviceInfo)){
                     devicePersistence.Value.Status = DeviceStatus.disconnect;
                     storageSession.Update<Device.entity.DeviceInfoStorage>(devicePersistence.Id, devicePersistence.Value, overwriteVersion: true);
                     storageSession.ApplyChanges();
                 }
 
                 if (deviceInfo.DeviceId != null){
-                    deviceMap.TryRemove(deviceInfo.DeviceId, out deviceInfo);
+                    deviceMap.TryRemove(System.Collections.Generic.KeyValuePair.Create(deviceInfo.DeviceId, deviceInfo));
                 }
             }
         }

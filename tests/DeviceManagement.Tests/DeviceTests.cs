@@ -43,18 +43,26 @@ namespace Grapecity.Enterprise.Server.Device.Tests{
         }
 
         [Fact]
-        public async Task KnownIdUnknownTypeEarlyDashboardAndAbortedDevice(){
+        public async Task KnownIdUnknownTypeEarlyDashboardReconnectAndAbortedDevice(){
             var first = await Connect();
             await Send(first, Register("tv-2", "Lobby"));
             await first.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
             await WaitFor(() => Records("tv-2").Any(record => record.Status == DeviceStatus.disconnect));
-            var again = await Connect();
+            var ended = new TaskCompletionSource();
+            var again = await Connect(ended: ended);
             await Send(again, "{\"Type\":\"chooseDbd\",\"DashboardId\":\"d2\"}");
             await Send(again, "{\"Type\":\"unknown\"}");
             await Send(again, Register("tv-2", "Lobby"));
             await WaitFor(() => Records("tv-2").Single().Status == DeviceStatus.connect && Map().ContainsKey("tv-2"));
             Assert.Null(Records("tv-2").Single().DashboardId);
-            again.Abort();
+            var old = Map()["tv-2"];
+            var next = await Connect();
+            await Send(next, Register("tv-2", "Lobby"));
+            await WaitFor(() => Map()["tv-2"] != old);
+            await again.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+            await WaitFor(() => ended.Task.IsCompleted);
+            Assert.True(Records("tv-2").Single().Status == DeviceStatus.connect && Map().ContainsKey("tv-2"));
+            next.Abort();
             await WaitFor(() => Records("tv-2").Single().Status == DeviceStatus.disconnect && !Map().ContainsKey("tv-2"));
         }
 
@@ -79,8 +87,10 @@ namespace Grapecity.Enterprise.Server.Device.Tests{
             return factory.Services.GetRequiredService<IStorageSession>().Query<DeviceInfoStorage>().Select(document => document.Value).Where(record => record.DeviceId == id).ToArray();
         }
 
-        private Task<WebSocket> Connect(string query = ""){
-            return factory.Server.CreateWebSocketClient().ConnectAsync(new Uri(factory.Server.BaseAddress, "deviceWs" + query), CancellationToken.None);
+        private Task<WebSocket> Connect(string query = "", TaskCompletionSource ended = null){
+            var client = factory.Server.CreateWebSocketClient();
+            client.ConfigureRequest = request => request.HttpContext.Response.OnCompleted(() => Task.FromResult(ended?.TrySetResult()));
+            return client.ConnectAsync(new Uri(factory.Server.BaseAddress, "deviceWs" + query), CancellationToken.None);
         }
 
         private static Task Send(WebSocket socket, string text){
