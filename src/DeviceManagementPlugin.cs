@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.WebSockets;
 using System.Text;
@@ -66,7 +67,7 @@ namespace Grapecity.Enterprise.Server.Device{
             services.AddSingleton<ConcurrentDictionary<string, Device.entity.DeviceInfo>>(deviceMap);
         }
 
-        private async Task Handle(HttpContext context, System.Net.WebSockets.WebSocket webSocket, IServiceProvider provider){
+        private async Task Handle(HttpContext context, WebSocket webSocket, IServiceProvider provider){
             var storageSession = provider.GetService<IStorageSession>();
             var result = new WebSocketReceiveResult(0, WebSocketMessageType.Text, true);
             var deviceInfo = new Device.entity.DeviceInfo();
@@ -80,7 +81,7 @@ namespace Grapecity.Enterprise.Server.Device{
                         result = await webSocket.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), CancellationToken.None);
                     }
                     var recvStr = Encoding.UTF8.GetString(buffer.Where(item => (item != default(byte))).ToArray());
-                    dynamic json = Newtonsoft.Json.Linq.JObject.Parse(recvStr);
+                    dynamic json = JObject.Parse(recvStr);
                     switch ((string)json.Type){
                         case "register":
                             {
@@ -137,7 +138,7 @@ namespace Grapecity.Enterprise.Server.Device{
                     var baseMsg = new BaseEvent(){
                         Type = "resetConnect"
                     };
-                    await webSocket.SendAsync(new ArraySegment<byte>(System.Text.Encoding.ASCII.GetBytes(System.Text.Json.JsonSerializer.Serialize(baseMsg))),
+                    await webSocket.SendAsync(new ArraySegment<byte>(Encoding.ASCII.GetBytes(JsonSerializer.Serialize(baseMsg))),
                     WebSocketMessageType.Text, true, CancellationToken.None);
                     await webSocket.CloseAsync(result.CloseStatus ?? WebSocketCloseStatus.InternalServerError, result.CloseStatusDescription, CancellationToken.None);
                 }
@@ -152,7 +153,7 @@ namespace Grapecity.Enterprise.Server.Device{
                 }
 
                 if (deviceInfo.DeviceId != null){
-                    deviceMap.TryRemove(System.Collections.Generic.KeyValuePair.Create(deviceInfo.DeviceId, deviceInfo));
+                    deviceMap.TryRemove(KeyValuePair.Create(deviceInfo.DeviceId, deviceInfo));
                 }
             }
         }
